@@ -45,6 +45,12 @@ namespace EVVETIASaflokEncoder
                 VariableKeyData = new byte[4096];
                 NumberOfVariableKey = 0;
             }
+
+            // Fills the caller's UID array, whose length the bridge fixes, from the front.
+            public void HandBackUID(byte[] Target)
+            {
+                Array.Copy(UID, Target, Math.Min(UID.Length, Target.Length));
+            }
         }
 
         private static readonly Dictionary<string, Card> Encoders = new Dictionary<string, Card>();
@@ -100,7 +106,7 @@ namespace EVVETIASaflokEncoder
                 SlotCard.NumberOfVariableKey = NumberOfVariableKey;
             }
 
-            Array.Copy(SlotCard.UID, UID, Math.Min(SlotCard.UID.Length, UID.Length));
+            SlotCard.HandBackUID(UID);
             MifareCardType = CardMifareType;
             return 0;
         }
@@ -119,7 +125,7 @@ namespace EVVETIASaflokEncoder
             SlotCard.ElevatorData = (byte[])ElevatorData.Clone();
             SlotCard.VariableKeyData = (byte[])VariableKeyData.Clone();
 
-            Array.Copy(SlotCard.UID, UID, Math.Min(SlotCard.UID.Length, UID.Length));
+            SlotCard.HandBackUID(UID);
             return true;
         }
 
@@ -134,7 +140,7 @@ namespace EVVETIASaflokEncoder
             SlotCard.Erase(StartSector);
             SlotCard.SaflokCardType = InterrogationCardType;
 
-            Array.Copy(SlotCard.UID, UID, Math.Min(SlotCard.UID.Length, UID.Length));
+            SlotCard.HandBackUID(UID);
             return true;
         }
 
@@ -173,7 +179,7 @@ namespace EVVETIASaflokEncoder
             VariableKeyData = (byte[])SlotCard.VariableKeyData.Clone();
             NumberOfVariableKey = SlotCard.NumberOfVariableKey;
 
-            Array.Copy(SlotCard.UID, UID, Math.Min(SlotCard.UID.Length, UID.Length));
+            SlotCard.HandBackUID(UID);
             MifareCardType = CardMifareType;
             return 0;
         }
