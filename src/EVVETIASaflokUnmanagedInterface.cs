@@ -128,17 +128,15 @@ namespace RalreRix
             bool bRet = EncoderAction.WriteAccessCard(ManagedMacAddress, StartSector, ManagedBasicAccess, ManagedPOSData, ManagedElevatorData,
                                                     ManagedVariableKeyData, ref ManagedUID);
 
-            // The UID is copied out only when the library reports success. The method still
-            // returns 0 either way, so callers cannot tell failure from success by the return
-            // value.
+            // The UID is copied out only when the library reports success.
             if (bRet)
             {
                 IntPtr pUID = new IntPtr(UID);
                 Marshal.Copy(ManagedUID, 0, pUID, 8);
             }
 
-            // Always 0; the library's bool result is not passed on.
-            return 0;
+            // 0 on success and 1 when the library reports failure.
+            return bRet ? 0 : 1;
         }
 
         public unsafe int WriteInterrogationCard(byte* MacAddress, byte StartSector, byte* UID)
@@ -157,8 +155,8 @@ namespace RalreRix
                 Marshal.Copy(ManagedUID, 0, pUID, 8);
             }
 
-            // Always 0, regardless of whether the write succeeded.
-            return 0;
+            // 0 on success and 1 when the library reports failure.
+            return bRet ? 0 : 1;
         }
 
         public unsafe int ControlOperation(sbyte* HostAddress, byte*MacAddress, byte Command)

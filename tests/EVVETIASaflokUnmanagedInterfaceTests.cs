@@ -99,13 +99,13 @@ namespace RalreRix.Tests
         }
 
         [Fact]
-        public void WriteAccessCardFillsTheUIDOnlyOnSuccess()
+        public void WriteAccessCardFillsTheUIDOnlyOnSuccessAndReportsFailure()
         {
             byte[] UID = Filled(8), Untouched = Filled(8);
             fixed (byte* pMac = Encoder(3), pNoMac = NoEncoder, pBasic = BasicAccess, pPOS = POSData, pElevator = ElevatorData, pKeys = VariableKeyData, pUID = UID, pUntouched = Untouched)
             {
                 Assert.Equal(0, Bridge.WriteAccessCard(pMac, 2, pBasic, pPOS, pElevator, pKeys, pUID));
-                Assert.Equal(0, Bridge.WriteAccessCard(pNoMac, 2, pBasic, pPOS, pElevator, pKeys, pUntouched));
+                Assert.Equal(1, Bridge.WriteAccessCard(pNoMac, 2, pBasic, pPOS, pElevator, pKeys, pUntouched));
             }
             Assert.Equal(Filled(8), Untouched);
 
@@ -116,13 +116,13 @@ namespace RalreRix.Tests
         }
 
         [Fact]
-        public void WriteInterrogationCardFillsTheUIDOnlyOnSuccess()
+        public void WriteInterrogationCardFillsTheUIDOnlyOnSuccessAndReportsFailure()
         {
             byte[] UID = Filled(8), Untouched = Filled(8);
             fixed (byte* pMac = Encoder(4), pNoMac = NoEncoder, pUID = UID, pUntouched = Untouched)
             {
                 Assert.Equal(0, Bridge.WriteInterrogationCard(pMac, 3, pUID));
-                Assert.Equal(0, Bridge.WriteInterrogationCard(pNoMac, 3, pUntouched));
+                Assert.Equal(1, Bridge.WriteInterrogationCard(pNoMac, 3, pUntouched));
             }
             Assert.Equal(Filled(8), Untouched);
 
